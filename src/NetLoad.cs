@@ -54,30 +54,31 @@ public class NetLoad
 
     private async void Download(string path, string file)
     {
+        bool saved = false;
         try
         {
             byte[] data = await mHttp.GetByteArrayAsync(mBaseUrl + path);
             Directory.CreateDirectory(Path.GetDirectoryName(file));
             File.WriteAllBytes(file + ".part", data);
             File.Move(file + ".part", file, true);
+            saved = true;
         }
         catch (Exception e)
         {
             Debug.Log("download " + path + ": " + e.Message);
-            lock (mLoading)
-            {
-                mLoading.Remove(path);
-            }
-            return;
         }
         lock (mLoading)
         {
-            foreach (int msgType in mLoading[path])
+            // After a failed download, the next LoadData of the path tries again.
+            if (saved)
             {
-                InterSource.Msgparam param = new InterSource.Msgparam();
-                param.msgType = msgType;
-                param.msgStr = path;
-                mFinished.Enqueue(param);
+                foreach (int msgType in mLoading[path])
+                {
+                    InterSource.Msgparam param = new InterSource.Msgparam();
+                    param.msgType = msgType;
+                    param.msgStr = path;
+                    mFinished.Enqueue(param);
+                }
             }
             mLoading.Remove(path);
         }
