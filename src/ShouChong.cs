@@ -67,9 +67,9 @@ public class ShouChong : MonoBehaviour {
         //选中特效的的动画播放//
         if (SelectedEffect.atlas != null)
         {
-            // Dividing by timeScale keeps the animation at real-time speed when game time is
-            // scaled. A timeScale of zero would make this step divide by zero.
-            mTime += Time.deltaTime / Time.timeScale;
+            // Unscaled time keeps the animation at real-time speed when game time is scaled or
+            // paused.
+            mTime += Time.unscaledDeltaTime;
             if (mTime >= _UIMsgReceive.SelectedEffectTime)
             {
                 mTime = 0;
@@ -99,11 +99,10 @@ public class ShouChong : MonoBehaviour {
         string[] str = msg.Split('?')[0].Split(':');
         for (int i = 0; i < str.Length; i++)
         {
-            // A blank tier segment ends parsing. The loading indicator at the end is then never
-            // hidden, and later tiers stay unset.
+            // A blank tier segment ends parsing, and later tiers stay unset.
             if (str[i] == string.Empty)
             {
-                return;
+                break;
             }
             Regex regex = new Regex("#(.*?)#");
             MatchCollection mc = regex.Matches(str[i]);
@@ -175,7 +174,7 @@ public class ShouChong : MonoBehaviour {
                         mSevenDayItem.Pos = typeid;
                         Items.Add(mSevenDayItem);
 
-                        Texture2D tex = new Texture2D(4, 4, Global.TextureFormatMode, false);
+                        Texture2D tex = null;
 
                         string pic = ToolsID2String.tran(Global.mInterClient.mItemDesp2[typeid].mIconID);
                         //物品框颜色特效
@@ -257,6 +256,7 @@ public class ShouChong : MonoBehaviour {
                                 if (ItemMat.ContainsKey(pic))
                                 {
                                     mSevenDayItem.ItemTex.material = ItemMat[pic];
+                                    Destroy(tex);
                                 }
                                 else
                                 {
@@ -321,7 +321,7 @@ public class ShouChong : MonoBehaviour {
     /// </summary>
     public void Update_Icon(string url)
     {
-        Texture2D t2d = new Texture2D(4, 4, Global.TextureFormatMode, false);
+        Texture2D t2d = null;
         byte[] mydata;
         string pic;
 
@@ -343,6 +343,7 @@ public class ShouChong : MonoBehaviour {
                             if (ItemMat.ContainsKey(pic))
                             {
                                 Items[i].ItemTex.material = ItemMat[pic];
+                                Destroy(t2d);
                             }
                             else
                             {
@@ -387,7 +388,7 @@ public class ShouChong : MonoBehaviour {
                 Item.Pos = mtypeid;
                 Items.Add(Item);
 
-                Texture2D tex = new Texture2D(4, 4, Global.TextureFormatMode, false);
+                Texture2D tex = null;
 
                 string pic = ToolsID2String.tran(Global.mInterClient.mItemDesp2[mtypeid].mIconID);
 
@@ -462,6 +463,7 @@ public class ShouChong : MonoBehaviour {
                         if (ItemMat.ContainsKey(pic))
                         {
                             Item.ItemTex.material = ItemMat[pic];
+                            Destroy(tex);
                         }
                         else
                         {

@@ -76,7 +76,7 @@ public class TeHui : MonoBehaviour {
         //选中特效的的动画播放//
         if (SelectedEffect.atlas != null)
         {
-            mTime += Time.deltaTime / Time.timeScale;
+            mTime += Time.unscaledDeltaTime;
             if (mTime >= _UIMsgReceive.SelectedEffectTime)
             {
                 mTime = 0;
@@ -232,7 +232,14 @@ public class TeHui : MonoBehaviour {
 
     private void ClearItems()
     {
+        // Retries still waiting would set up items that are destroyed here.
+        StopCoroutine("UpdataInterDef");
         // The material cache is emptied here too, so the next category builds its materials again.
+        foreach (Material mat in ItemMat.Values)
+        {
+            Destroy(mat.mainTexture);
+            Destroy(mat);
+        }
         ItemMat.Clear();
         Items.Clear();
         foreach (Transform tran in ItemTran)
@@ -281,7 +288,7 @@ public class TeHui : MonoBehaviour {
                         mSevenDayItem.Pos = typeid;
                         Items.Add(mSevenDayItem);
 
-                        Texture2D tex = new Texture2D(4, 4, Global.TextureFormatMode, false);
+                        Texture2D tex = null;
 
                         string pic = ToolsID2String.tran(Global.mInterClient.mItemDesp2[typeid].mIconID);
 
@@ -358,6 +365,7 @@ public class TeHui : MonoBehaviour {
                                 if (ItemMat.ContainsKey(pic))
                                 {
                                     mSevenDayItem.ItemTex.material = ItemMat[pic];
+                                    Destroy(tex);
                                 }
                                 else
                                 {
@@ -436,7 +444,7 @@ public class TeHui : MonoBehaviour {
     /// </summary>
     public void Update_RoleIcon(string url)
     {
-        Texture2D t2d = new Texture2D(4, 4, Global.TextureFormatMode, false);
+        Texture2D t2d = null;
         byte[] mydata;
         string pic;
 
@@ -458,6 +466,7 @@ public class TeHui : MonoBehaviour {
                             if (ItemMat.ContainsKey(pic))
                             {
                                 Items[i].ItemTex.material = ItemMat[pic];
+                                Destroy(t2d);
                             }
                             else
                             {
@@ -502,7 +511,7 @@ public class TeHui : MonoBehaviour {
                 Item.Pos = mtypeid;
                 Items.Add(Item);
 
-                Texture2D tex = new Texture2D(4, 4, Global.TextureFormatMode, false);
+                Texture2D tex = null;
 
                 string pic = ToolsID2String.tran(Global.mInterClient.mItemDesp2[mtypeid].mIconID);
 
@@ -576,6 +585,7 @@ public class TeHui : MonoBehaviour {
                         if (ItemMat.ContainsKey(pic))
                         {
                             Item.ItemTex.material = ItemMat[pic];
+                            Destroy(tex);
                         }
                         else
                         {

@@ -98,6 +98,11 @@ public class ShopTests : IDisposable
         Assert.Equal(new[] { "a1", "a2", "a3", "b1", "b2", "c1", "c2" }, items.Select(i => i.name));
         Assert.Equal(new[] { "0,0", "150,0", "300,0" }, Positions(items.Take(3)));
         Assert.Equal(new[] { "5", "1", "2" }, items.Take(3).Select(i => i.Num.text));
+
+        // A tier list that ends with its separator still hides the loading indicator.
+        JiaZai.SetActive(true);
+        Global.mInterClient.mUIMsg.Enqueue(new[] { "ShouChong", "Init", "1_60_sc1_E_[a1_1001_5]:" });
+        Until(() => !JiaZai.activeSelf);
     }
 
     [Fact]
@@ -228,6 +233,11 @@ public class ShopTests : IDisposable
         Assert.Equal(new[] { "-120,0", "0,0", "120,0" }, Positions(items));
         Assert.True(panel.LQButton.activeSelf);
         Assert.False(panel.YiLingQu.activeSelf);
+
+        // Items replaced while their definitions are awaited are not set up later.
+        ShowCategory("SJ_Click");
+        mScene.Run(1);
+        Assert.All(items, i => Assert.False(i.StartLoading));
     }
 
     [Fact]

@@ -55,11 +55,14 @@ namespace UnityEngine
         }
 
         /// <summary>
-        /// Takes effect at the end of the frame.
+        /// Takes effect at the end of the frame. Textures and materials hold nothing to free here.
         /// </summary>
         public static void Destroy(Object obj)
         {
-            PlayerLoop.sDestroyed.Add((GameObject)obj);
+            if (obj is GameObject)
+            {
+                PlayerLoop.sDestroyed.Add((GameObject)obj);
+            }
         }
 
         public static void DestroyImmediate(Object obj)
@@ -235,7 +238,15 @@ namespace UnityEngine
         {
             object routine;
             Call(methodName, value, out routine);
-            PlayerLoop.Run(this, (IEnumerator)routine);
+            PlayerLoop.Run(this, (IEnumerator)routine, methodName);
+        }
+
+        /// <summary>
+        /// Stops this behaviour's coroutines that StartCoroutine started with methodName.
+        /// </summary>
+        public void StopCoroutine(string methodName)
+        {
+            PlayerLoop.Stop(this, methodName);
         }
 
         private IEnumerator Delay(string methodName, float time)
@@ -269,12 +280,13 @@ namespace UnityEngine
         {
             public MonoBehaviour mOwner;
             public IEnumerator mBody;
+            public string mName;
             public float mWake;
         }
 
         public static void Frame(float deltaTime)
         {
-            Time.deltaTime = deltaTime;
+            Time.unscaledDeltaTime = deltaTime;
             sTime += deltaTime;
             List<Behaviour> live = GameObject.sAll.Where(g => g.activeInHierarchy).SelectMany(g => g.mComponents.OfType<Behaviour>()).Where(b => b.enabled).ToList();
             foreach (Behaviour b in live.Where(b => !b.mAwoken))
@@ -300,7 +312,7 @@ namespace UnityEngine
                 else if (r.mWake <= sTime)
                 {
                     sRoutines.Remove(r);
-                    Run(r.mOwner, r.mBody);
+                    Run(r.mOwner, r.mBody, r.mName);
                 }
             }
             foreach (GameObject g in sDestroyed)
@@ -313,7 +325,7 @@ namespace UnityEngine
         /// <summary>
         /// Steps the coroutine up to its next yield, and keeps it until a WaitForSeconds is over.
         /// </summary>
-        internal static void Run(MonoBehaviour owner, IEnumerator body)
+        internal static void Run(MonoBehaviour owner, IEnumerator body, string name = null)
         {
             try
             {
@@ -328,7 +340,12 @@ namespace UnityEngine
                 return;
             }
             WaitForSeconds wait = body.Current as WaitForSeconds;
-            sRoutines.Add(new Routine { mOwner = owner, mBody = body, mWake = sTime + (wait == null ? 0 : wait.mSeconds) });
+            sRoutines.Add(new Routine { mOwner = owner, mBody = body, mName = name, mWake = sTime + (wait == null ? 0 : wait.mSeconds) });
+        }
+
+        internal static void Stop(MonoBehaviour owner, string name)
+        {
+            sRoutines.RemoveAll(r => r.mOwner == owner && r.mName == name);
         }
     }
 
@@ -401,8 +418,7 @@ namespace UnityEngine
 
     public static class Time
     {
-        public static float deltaTime;
-        public static float timeScale = 1;
+        public static float unscaledDeltaTime;
     }
 
     public static class Random
