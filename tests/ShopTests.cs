@@ -75,7 +75,7 @@ public class ShopTests : IDisposable
     }
 
     [Fact]
-    public void J1_ShouChongOpens()
+    public void ShouChongOpens()
     {
         ShouChong panel = mScene.ShouChong;
         Assert.False(panel.SelectedEffect.gameObject.activeSelf);
@@ -85,7 +85,7 @@ public class ShopTests : IDisposable
     }
 
     [Fact]
-    public void J2_TiersShownByState()
+    public void TiersShownByState()
     {
         List<SevenDayItem> items = OpenShouChong();
         ShouChong panel = mScene.ShouChong;
@@ -106,7 +106,7 @@ public class ShopTests : IDisposable
     }
 
     [Fact]
-    public void J3_ItemDefinitionsAndIcons()
+    public void ItemDefinitionsAndIcons()
     {
         List<SevenDayItem> items = OpenShouChong();
         // The definition is asked for and not there yet: the item is tried again later.
@@ -125,7 +125,7 @@ public class ShopTests : IDisposable
     }
 
     [Fact]
-    public void J4_ClaimTier()
+    public void ClaimTier()
     {
         OpenShouChong();
         ShouChong panel = mScene.ShouChong;
@@ -144,7 +144,7 @@ public class ShopTests : IDisposable
     }
 
     [Fact]
-    public void J5_GoToRecharge()
+    public void GoToRecharge()
     {
         mScene.ShouChong.gameObject.SendMessage("CZ");
         Assert.Contains("play button", Output());
@@ -152,7 +152,7 @@ public class ShopTests : IDisposable
     }
 
     [Fact]
-    public void J6_ItemTipAndSelection()
+    public void ItemTipAndSelection()
     {
         ItemTipPanel tip = mScene.Receive.itemTipPanel;
         UISprite effect = mScene.ShouChong.SelectedEffect;
@@ -189,7 +189,7 @@ public class ShopTests : IDisposable
     }
 
     [Fact]
-    public void J7_ItemFrameEffect()
+    public void ItemFrameEffect()
     {
         SevenDayItem a1 = OpenShouChong()[0];
         Until(() => a1.EffectColor == "Blue");
@@ -211,7 +211,7 @@ public class ShopTests : IDisposable
     }
 
     [Fact]
-    public void J8_TeHuiOpens()
+    public void TeHuiOpens()
     {
         TeHui panel = mScene.TeHui;
         Assert.False(panel.SelectedEffect.gameObject.activeSelf);
@@ -221,7 +221,7 @@ public class ShopTests : IDisposable
     }
 
     [Fact]
-    public void J9_CategoryShown()
+    public void CategoryShown()
     {
         TeHui panel = mScene.TeHui;
         List<SevenDayItem> items = ShowCategory("SZ_Click");
@@ -241,7 +241,7 @@ public class ShopTests : IDisposable
     }
 
     [Fact]
-    public void J10_ClaimBundle()
+    public void ClaimBundle()
     {
         TeHui panel = mScene.TeHui;
         ShowCategory("SZ_Click");
@@ -252,7 +252,7 @@ public class ShopTests : IDisposable
     }
 
     [Fact]
-    public void J11_ButtonSound()
+    public void ButtonSound()
     {
         mScene.TeHui.gameObject.SendMessage("ButtonSound");
         Assert.Contains("play button", Output());
