@@ -520,9 +520,9 @@ public class ShouChong : MonoBehaviour {
 
     void Item_Click(GameObject obj)
     {
-        SevenDayItem times = obj.GetComponent<SevenDayItem>();
+        SevenDayItem item = obj.GetComponent<SevenDayItem>();
 
-        _UIMsgReceive.itemTipPanel.Init(null, times.Pos, "", true, true, -1);
+        _UIMsgReceive.itemTipPanel.Init(null, item.Pos, "", true, true, -1);
         _UIMsgReceive.itemTipPanel.mTargetTip = SelectedEffect.gameObject;
         SelectedEffect.gameObject.transform.parent = obj.transform.parent;
         SelectedEffect.gameObject.transform.localScale = new Vector3(obj.transform.localScale.x, obj.transform.localScale.y, obj.transform.localScale.z);
